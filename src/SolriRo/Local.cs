@@ -162,7 +162,7 @@ public sealed class InvoiceOnboardingCycle
         System.IO.Directory.CreateDirectory(folder);
         // A pending outbox always takes priority. This cycle either delivers it or retains it and
         // then returns, so new checks are fetched only on a later Run.
-        if(System.IO.File.Exists(path)){Local.Require(new System.IO.FileInfo(path).Length<=MaxOutboxBytes+8192,"Protected onboarding outbox exceeds budget.");var box=Local.Unprotect<OnboardingOutbox>(path);return Deliver(box)?"Pending onboarding evidence acknowledged; new checks wait for the next cycle.":"Onboarding evidence retained for server review; normal sales is unaffected.";}
+        if(System.IO.File.Exists(path)){Local.Require(new System.IO.FileInfo(path).Length<=MaxOutboxBytes+8192,"Protected onboarding outbox exceeds budget.");var pending=Local.Unprotect<OnboardingOutbox>(path);return Deliver(pending)?"Pending onboarding evidence acknowledged; new checks wait for the next cycle.":"Onboarding evidence retained for server review; normal sales is unaffected.";}
         // A full retained folder blocks fetching new checks until someone reviews it.
         var retained=System.IO.Path.Combine(folder,"retained");if(System.IO.Directory.Exists(retained)){var files=new System.IO.DirectoryInfo(retained).GetFiles("*.dpapi");Local.Require(files.Length<16&&files.Sum(f=>f.Length)<16000000,"Onboarding retained evidence requires review. No further source check started.");}
         var request=server.Request("invoice-onboarding-checks",Local.Json.Serialize(new{sourceHost=server.Config.SourceHost,readerVersion="2026.10.27.2",readerSha256=attestation.ExecutableSha256,capacity=MaxChecks}));
