@@ -1,10 +1,11 @@
 #!/usr/bin/env bash
 # Installs what ElraLix and its stand-ins need on Debian, and points this machine at the
-# stand-ins: hosts entries for the CRM and the SQL Server instance, and the stand-in CA that
-# signs the CRM's certificate, added to the machine's (and Mono's) trust.
+# stand-ins: hosts entries for the CRM and the SQL Server instance (lpc:.), the stand-in Windows
+# account for NTLM, and the stand-in CA that signs the CRM's certificate, added to the machine's
+# (and Mono's) trust.
 set -euo pipefail
 cd "$(dirname "$0")"
-packages="mono-complete xvfb ca-certificates ca-certificates-mono openssl"
+packages="mono-complete xvfb ca-certificates ca-certificates-mono openssl gss-ntlmssp"
 missing=""
 for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then
@@ -12,7 +13,10 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends $missing
 fi
 grep -q '^127\.0\.0\.1 sales-crm\.example$' /etc/hosts || echo '127.0.0.1 sales-crm.example' >> /etc/hosts
+grep -q '^127\.0\.0\.1 lpc:\.$' /etc/hosts || echo '127.0.0.1 lpc:.' >> /etc/hosts
 run=stubs/run; mkdir -p $run
+# The stand-in Windows account whose NTLM token Integrated Security sends (NTLM_USER_FILE).
+echo 'SHOP:autocount-reader:stand-in' > $run/ntlm-users
 if [ ! -f $run/crm.crt ] || [ ! -f /usr/local/share/ca-certificates/elralix-stand-in-ca.crt ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ElraLix stand-in CA" \
     -keyout $run/ca.key -out $run/ca.crt 2>/dev/null

@@ -6,6 +6,7 @@ cd "$(dirname "$0")"
 bash setup.sh
 dotnet build src/ElraLix.csproj -c Release -nologo -v q
 dotnet build stubs/Connector/Connector.csproj -c Release -nologo -v q
+export NTLM_USER_FILE="$PWD/stubs/run/ntlm-users"
 stubs=$(bash stubs/up.sh "$PWD/stubs/run/crm")
 trap 'kill $stubs 2>/dev/null || true' EXIT
 mono stubs/Connector/bin/Release/net48/Connector.exe stubs/sample.json

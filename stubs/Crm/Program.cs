@@ -109,6 +109,7 @@ static class Api {
             var documents = Child(Child(state, "documents"), (string)profile["workshop"]);
             if ((string)request["operation"] == "documents") {
                 foreach (var document in (JsonArray)request["documents"]) documents[(string)document["kind"] + ":" + (string)document["docKey"]] = document.DeepClone();
+                profile["received"] = ((long?)profile["received"] ?? 0) + ((JsonArray)request["documents"]).Count;
             } else {
                 Require((string)request["operation"] == "complete" && request["manifest"] is JsonArray, 400, "operation_invalid");
                 var manifest = new HashSet<string>(((JsonArray)request["manifest"]).Select(x => (string)x));

@@ -1,0 +1,1 @@
+-- An empty book: the schema alone.
