@@ -17,13 +17,19 @@ grep -q '^127\.0\.0\.1 lpc:\.$' /etc/hosts || echo '127.0.0.1 lpc:.' >> /etc/hos
 run=stubs/run; mkdir -p $run
 # The stand-in Windows account whose NTLM token Integrated Security sends (NTLM_USER_FILE).
 echo 'SHOP:autocount-reader:stand-in' > $run/ntlm-users
-if [ ! -f $run/crm.crt ] || [ ! -f /usr/local/share/ca-certificates/elralix-stand-in-ca.crt ]; then
+# The stand-in CA and the CRM's certificate are kept once per machine, so every checkout uses them.
+certs=/var/lib/elralix-stand-ins; mkdir -p $certs
+if [ ! -f $certs/crm.crt ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=ElraLix stand-in CA" \
-    -keyout $run/ca.key -out $run/ca.crt 2>/dev/null
-  openssl req -newkey rsa:2048 -nodes -subj "/CN=sales-crm.example" -keyout $run/crm.key -out $run/crm.csr 2>/dev/null
-  printf 'subjectAltName=DNS:sales-crm.example\nextendedKeyUsage=serverAuth\n' > $run/crm.ext
-  openssl x509 -req -in $run/crm.csr -CA $run/ca.crt -CAkey $run/ca.key -CAcreateserial -days 3650 \
-    -extfile $run/crm.ext -out $run/crm.crt 2>/dev/null
-  cp $run/ca.crt /usr/local/share/ca-certificates/elralix-stand-in-ca.crt
+    -keyout $certs/ca.key -out $certs/ca.crt 2>/dev/null
+  openssl req -newkey rsa:2048 -nodes -subj "/CN=sales-crm.example" -keyout $certs/crm.key -out $certs/crm.csr 2>/dev/null
+  printf 'subjectAltName=DNS:sales-crm.example\nextendedKeyUsage=serverAuth\n' > $certs/crm.ext
+  openssl x509 -req -in $certs/crm.csr -CA $certs/ca.crt -CAkey $certs/ca.key -CAcreateserial -days 3650 \
+    -extfile $certs/crm.ext -out $certs/crm.crt 2>/dev/null
+fi
+trusted=/usr/local/share/ca-certificates/elralix-stand-in-ca-$(sha256sum $certs/ca.crt | cut -c1-12).crt
+if [ ! -f $trusted ]; then
+  rm -f /usr/local/share/ca-certificates/elralix-stand-in-ca*.crt
+  cp $certs/ca.crt $trusted
   update-ca-certificates >/dev/null
 fi

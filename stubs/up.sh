@@ -7,7 +7,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build Crm/Crm.csproj -c Release -nologo -v q >&2
 dotnet build SqlServer/SqlServer.csproj -c Release -nologo -v q >&2
-dotnet Crm/bin/Release/net10.0/Crm.dll "$1" run/crm.crt run/crm.key sample.json >run/crm.log 2>&1 & echo $!
+dotnet Crm/bin/Release/net10.0/Crm.dll "$1" /var/lib/elralix-stand-ins/crm.crt /var/lib/elralix-stand-ins/crm.key sample.json >run/crm.log 2>&1 & echo $!
 dotnet SqlServer/bin/Release/net10.0/SqlServer.dll SqlServer/books run/books A2006 14330 >run/sql.log 2>&1 & echo $!
 for port in 443 14330; do
   for i in $(seq 1 60); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && continue 2; sleep 0.5; done
