@@ -16,12 +16,6 @@ public class CrmTests {
         return new InvoiceOnboardingCycle(server, profiles, attestation, wrap ?? ((check, profile) => InvoiceNativeProbe.Read(server.Config, profile, check, attestation)), stand.Root).Run();
     }
 
-    static Reader NorthBay(Stand stand) {
-        var server = new Server(Local.Load());
-        Profile profile = server.Profiles()[0];
-        return new Reader(server, profile, message => { }, stand.Root, new SourceRevisionAttestation(server.Config, server.ApprovedSourceSupport));
-    }
-
     [Fact]
     public void VerifyQueuedInvoiceBooksWithEmptyQueue() {
         Assert.Equal("Invoice onboarding: no queued source checks.", VerifyQueued(new Stand()));
@@ -42,7 +36,7 @@ public class CrmTests {
     [Fact]
     public void InvoiceClearanceDeliversEvidenceForEveryChallenge() {
         var stand = new Stand();
-        Assert.Equal("North Bay: invoice clearance evidence acknowledged.", NorthBay(stand).SyncInvoiceClearance());
+        Assert.Equal("North Bay: invoice clearance evidence acknowledged.", stand.Reader(0).SyncInvoiceClearance());
         var observations = ((ArrayList)stand.Crm()["observations"]).Cast<Dictionary<string, object>>().ToList();
         Assert.Equal(3, observations.Count);
         Assert.All(observations, o => Assert.False((bool)o["complete"]));
@@ -51,20 +45,20 @@ public class CrmTests {
     [Fact]
     public void PendingClearanceOutboxIsDeliveredFirstAndA409RetainsIt() {
         var stand = new Stand(state => state["unavailable"] = new[] { "invoice-clearance-observe" });
-        var failure = Assert.Throws<SourceApiFailure>(() => NorthBay(stand).SyncInvoiceClearance());
+        var failure = Assert.Throws<SourceApiFailure>(() => stand.Reader(0).SyncInvoiceClearance());
         Assert.Equal(503, failure.HttpStatus);
         stand.ChangeCrm(state => state.Remove("unavailable"));
         int issued = ((Dictionary<string, object>)stand.Crm()["clearanceChallenges"]).Count;
-        Assert.Equal("North Bay: invoice clearance evidence acknowledged.", NorthBay(stand).SyncInvoiceClearance());
+        Assert.Equal("North Bay: invoice clearance evidence acknowledged.", stand.Reader(0).SyncInvoiceClearance());
         Assert.Equal(issued, ((Dictionary<string, object>)stand.Crm()["clearanceChallenges"]).Count);
 
         stand.ChangeCrm(state => state["unavailable"] = new[] { "invoice-clearance-observe" });
-        Assert.Throws<SourceApiFailure>(() => NorthBay(stand).SyncInvoiceClearance());
+        Assert.Throws<SourceApiFailure>(() => stand.Reader(0).SyncInvoiceClearance());
         stand.ChangeCrm(state => {
             state.Remove("unavailable");
             foreach (Dictionary<string, object> challenge in ((Dictionary<string, object>)state["clearanceChallenges"]).Values) challenge["expiresAt"] = "2026-01-01T00:00:00.000Z";
         });
-        Assert.Equal("North Bay: invoice clearance evidence retained for review.", NorthBay(stand).SyncInvoiceClearance());
+        Assert.Equal("North Bay: invoice clearance evidence retained for review.", stand.Reader(0).SyncInvoiceClearance());
         string profileFolder = Path.Combine(stand.Root, "profiles", "north-bay-sales");
         Assert.False(File.Exists(Path.Combine(profileFolder, "invoice-clearance-outbox.dpapi")));
         Assert.Equal(2, Directory.GetFiles(Path.Combine(profileFolder, "retained-invoice-clearance")).Length);

@@ -9,21 +9,14 @@ using ZenneLia;
 using Xunit;
 
 public class SalesReadTests {
-    static string Sync(Stand stand, int branch) {
-        var server = new Server(Local.Load());
-        Profile[] profiles = server.Profiles();
-        var attestation = new SourceRevisionAttestation(server.Config, server.ApprovedSourceSupport);
-        return new Reader(server, profiles[branch], message => { }, stand.Root, attestation).Sync();
-    }
-
     static Dictionary<string, object> Documents(Stand stand, string workshop) { return (Dictionary<string, object>)((Dictionary<string, object>)stand.Crm()["documents"])[workshop]; }
     static long Field(Stand stand, int branch, string name) { return Convert.ToInt64(Stand.Branch(stand.Crm(), branch)[name]); }
 
     [Fact]
     public void SalesReadUploadsEveryDocumentWithTheQualityOfItsBook() {
         var stand = new Stand();
-        Assert.Equal("North Bay: sales read delivered; complete.", Sync(stand, 0));
-        Assert.Equal("South Gate: sales read delivered; snapshot unavailable.", Sync(stand, 1));
+        Assert.Equal("North Bay: sales read delivered; complete.", stand.Reader(0).Sync());
+        Assert.Equal("South Gate: sales read delivered; snapshot unavailable.", stand.Reader(1).Sync());
         var north = Documents(stand, "north-bay");
         Assert.Equal(new[] { "CN:1", "CS:1", "CS:2", "IV:1", "IV:2", "IV:3", "IV:4" }, north.Keys.OrderBy(k => k, StringComparer.Ordinal));
         Assert.Equal("BKT 77", ((Dictionary<string, object>)north["CS:2"])["vehicleReference"]);
@@ -44,12 +37,12 @@ public class SalesReadTests {
     [Fact]
     public void SecondRunSendsOnlyChangedDocuments() {
         var stand = new Stand();
-        Sync(stand, 0);
+        stand.Reader(0).Sync();
         Assert.Equal(7, Field(stand, 0, "received"));
         string statePath = Path.Combine(stand.Root, "profiles", "north-bay-sales", "state.dpapi");
         var state = Local.Unprotect<State>(statePath); state.Hashes["IV:2"] = "changed"; Local.Protect(statePath, state);
         long sequence = Field(stand, 0, "sequence");
-        Sync(stand, 0);
+        stand.Reader(0).Sync();
         Assert.Equal(8, Field(stand, 0, "received"));
         Assert.Equal(sequence + 2, Field(stand, 0, "sequence"));
     }
@@ -57,15 +50,15 @@ public class SalesReadTests {
     [Fact]
     public void PendingOutboxIsDeliveredFirstAndAnOlderRevisionIsRetained() {
         var stand = new Stand(state => state["unavailable"] = new[] { "ingest" });
-        Assert.Equal(503, Assert.Throws<SourceApiFailure>(() => Sync(stand, 0)).HttpStatus);
+        Assert.Equal(503, Assert.Throws<SourceApiFailure>(() => stand.Reader(0).Sync()).HttpStatus);
         stand.ChangeCrm(state => state.Remove("unavailable"));
-        Assert.Equal("North Bay: protected sales read delivered.", Sync(stand, 0));
+        Assert.Equal("North Bay: protected sales read delivered.", stand.Reader(0).Sync());
         Assert.Equal(7, Documents(stand, "north-bay").Count);
 
         stand.ChangeCrm(state => state["unavailable"] = new[] { "ingest" });
-        Assert.Throws<SourceApiFailure>(() => Sync(stand, 0));
+        Assert.Throws<SourceApiFailure>(() => stand.Reader(0).Sync());
         stand.ChangeCrm(state => { state.Remove("unavailable"); Stand.Branch(state, 0)["revision"] = 2; });
-        Assert.Equal("North Bay: sales read delivered; complete.", Sync(stand, 0));
+        Assert.Equal("North Bay: sales read delivered; complete.", stand.Reader(0).Sync());
         Assert.Single(Directory.GetFiles(Path.Combine(stand.Root, "profiles", "north-bay-sales", "retained-outboxes")));
         Assert.Equal(14, Field(stand, 0, "received"));
     }
@@ -73,7 +66,7 @@ public class SalesReadTests {
     [Fact]
     public void EmptyBookWithoutHistoryStartIsNotAssertedAsZeroSales() {
         var stand = new Stand(state => { Stand.Branch(state, 0)["book"] = "AED_EMPTY"; Stand.Branch(state, 0)["historyStart"] = ""; });
-        Assert.Equal("empty_unverified", Assert.Throws<ReadFailure>(() => Sync(stand, 0)).Status);
+        Assert.Equal("empty_unverified", Assert.Throws<ReadFailure>(() => stand.Reader(0).Sync()).Status);
     }
 
     [Fact]

@@ -23,6 +23,13 @@ sealed class Stand {
             new Enrollment { Endpoint = "https://sales-crm.example/mccc-autocount-api.php", AgentId = AgentId, Key = Key, SourceHost = Environment.MachineName.ToUpperInvariant(), Instance = (string)state["instance"] });
     }
 
+    // A reader of one configured branch, joined as Window.CheckBranches joins it, keeping its state under Root.
+    public Reader Reader(int branch) {
+        var server = new Server(Local.Load());
+        Profile[] profiles = server.Profiles();
+        return new Reader(server, profiles[branch], message => { }, Root, new SourceRevisionAttestation(server.Config, server.ApprovedSourceSupport));
+    }
+
     public Dictionary<string, object> Crm() { return Local.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(crmFile)); }
 
     public void ChangeCrm(Action<Dictionary<string, object>> change) { var state = Crm(); change(state); File.WriteAllText(crmFile, Local.Json.Serialize(state)); }

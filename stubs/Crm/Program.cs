@@ -67,9 +67,11 @@ static class Api {
         return list;
     }
 
+    static JsonObject Profile(JsonObject state, JsonNode workshop) => ((JsonArray)state["profiles"]).FirstOrDefault(p => (string)p["workshop"] == (string)workshop) as JsonObject;
+
     // The branch named by the request, checked against this server's host, book and revision.
     static JsonObject Branch(JsonObject state, JsonObject request, string revisionName) {
-        var profile = ((JsonArray)state["profiles"]).FirstOrDefault(p => (string)p["workshop"] == (string)request["workshop"]) as JsonObject;
+        var profile = Profile(state, request["workshop"]);
         Require(profile != null, 404, "workshop_unknown");
         Require((string)request["sourceHost"] == Host(state), 403, "source_host_mismatch");
         Require(request["book"] == null || (string)request["book"] == (string)profile["book"], 409, "source_configuration_changed");
@@ -120,7 +122,7 @@ static class Api {
             return new JsonObject { ["sequence"] = sequence };
         }
         case "seen": {
-            var profile = ((JsonArray)state["profiles"]).FirstOrDefault(p => (string)p["workshop"] == (string)request["workshop"]) as JsonObject;
+            var profile = Profile(state, request["workshop"]);
             Require(profile != null && (string)request["sourceHost"] == Host(state), 409, "source_configuration_changed");
             profile["status"] = (string)request["status"]; profile["seenAt"] = Stamp(now); profile["connectorVersion"] = (string)request["connectorVersion"];
             return new JsonObject();
@@ -167,7 +169,7 @@ static class Api {
             var issued = Child(state, "onboardingChecks");
             var checks = new JsonArray();
             foreach (var queued in (JsonArray)state["onboardingQueue"] ?? new JsonArray()) {
-                var profile = ((JsonArray)state["profiles"]).FirstOrDefault(p => (string)p["workshop"] == (string)queued["workshop"]);
+                var profile = Profile(state, queued["workshop"]);
                 if (checks.Count >= capacity || profile == null || !(bool)profile["claimed"]) continue;
                 var support = approved.FirstOrDefault(a => (string)a["supportProfileId"] == (string)queued["supportProfileId"]);
                 string hash = support == null ? Digest("unapproved|" + (string)queued["supportProfileId"]) : (string)support["supportProfileHash"];

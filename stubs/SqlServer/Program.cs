@@ -82,7 +82,7 @@ sealed class Tds {
                     switch (type) {
                     case 18: PreLogin(w); break;
                     case 16: if (!Login(data, w)) { Send(w); return; } break;
-                    case 1: Results(w, session.Execute(Encoding.Unicode.GetString(data, Headers(data), data.Length - Headers(data)), new Dictionary<string, object>()), false); break;
+                    case 1: { int text = Headers(data); Results(w, session.Execute(Encoding.Unicode.GetString(data, text, data.Length - text), new Dictionary<string, object>()), false); break; }
                     case 3: Rpc(data, w); break;
                     case 14: Transaction(data, w); break;
                     case 6: w.Done(0xFD, 0x20, 0); break;
