@@ -644,9 +644,9 @@ namespace ZenneLia
             // or bank rows, and Evaluate stops at invoice_outstanding before it needs them.
             var arKeys = new HashSet<long>(f.Invoices.Where(i => i.Outstanding <= 0m && targets.Any(t => t.InvoiceKey == i.Key)).Select(i => i.ArKey));
             if (arKeys.Count == 0) return;
-            // Fetch the table-wide allocation set so the cap also catches rows whose
-            // parent invoice is absent from the exact target lookup.
-            var alloc = Table(c, tx, "SELECT TOP(32769) KnockOffKey,DocKey,KnockOffDocType,KnockOffDocKey,Amount,DiscountAmt,Revalue FROM dbo.ARPaymentKnockOff ORDER BY KnockOffKey OPTION(MAXDOP 1)", null, InvoiceClearanceObserver.MaxAllocationRows, w);
+            // Fetch every allocation row of the receipts that knock off one of the chosen AR
+            // invoices, so the cap counts only rows these receipts hold.
+            var alloc = Table(c, tx, "SELECT TOP(32769) KnockOffKey,DocKey,KnockOffDocType,KnockOffDocKey,Amount,DiscountAmt,Revalue FROM dbo.ARPaymentKnockOff WHERE DocKey IN(SELECT DocKey FROM dbo.ARPaymentKnockOff WHERE KnockOffDocKey IN(" + KeyNames(arKeys.Count) + ")) ORDER BY KnockOffKey OPTION(MAXDOP 1)", arKeys, InvoiceClearanceObserver.MaxAllocationRows, w);
             // Payment keys are every receipt that knocks off one of the chosen AR invoices. Null
             // KnockOffDocKey rows are skipped because L throws on null.
             long[] paymentKeys = alloc.AsEnumerable().Where(r => !r.IsNull("KnockOffDocKey") && arKeys.Contains(L(r, "KnockOffDocKey"))).Select(r => L(r, "DocKey")).Distinct().OrderBy(x => x).ToArray();

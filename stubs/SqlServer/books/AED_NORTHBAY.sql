@@ -35,5 +35,9 @@ INSERT INTO ARPaymentDTL VALUES
  (501,201,'MAYBANK','F',NULL,'',0,212,212,212,1,0),
  (502,202,'CASH','F',NULL,'',0,95.4,95.4,95.4,1,0);
 INSERT INTO ARPaymentKnockOff VALUES (401,201,'RI',101,212,0,'F'),(402,202,'RI',102,95.4,0,'F');
+-- Earlier receipts, two knock-offs each, against invoices before this sample: the history of a
+-- normal ledger, more rows than the observer's allocation cap.
+WITH RECURSIVE n(x) AS (SELECT 1 UNION ALL SELECT x+1 FROM n WHERE x<33000)
+INSERT INTO ARPaymentKnockOff SELECT 100000+x,100000+(x+1)/2,'RI',200000+x,10,0,'F' FROM n;
 INSERT INTO BankRecon VALUES (701,'310-1000','2025-01-31 00:00:00.000');
 INSERT INTO BankTrans VALUES (601,'RP',201,501,'310-1000',212,'2025-01-31 00:00:00.000'),(602,'RP',202,502,'320-0000',95.4,NULL);
