@@ -174,6 +174,15 @@ public class RuleTests {
     }
 
     [Fact]
+    public void OnboardingBodyMustFitDeliversBudgetWithItsResultEscaped() {
+        var cycle = new InvoiceOnboardingCycle(new Server(Enrolled), new[] { Branch() }, new SourceRevisionAttestation(Enrolled), (c, p) => null, Path.GetTempPath());
+        var wrap = typeof(InvoiceOnboardingCycle).GetMethod("Wrap", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        var result = new Dictionary<string, object> { { "status", "ready" }, { "sample", new string('"', 100000) } };
+        var error = Assert.Throws<System.Reflection.TargetInvocationException>(() => wrap.Invoke(cycle, new object[] { new OnboardingChallenge { challengeId = Hex, challengeNonce = Nonce, supportProfileHash = Hex }, Branch(), result }));
+        Assert.Equal("Onboarding result exceeds evidence limit.", error.InnerException.Message);
+    }
+
+    [Fact]
     public void OnboardingValidateRefusesWindowScopeAndUnapprovedSupport() {
         var support = Support();
         var cycle = new InvoiceOnboardingCycle(new Server(Enrolled), new[] { Branch() }, new SourceRevisionAttestation(Enrolled, new[] { support }), (c, p) => null, Path.GetTempPath());

@@ -51,6 +51,20 @@ public class StartTests {
     }
 
     [Fact]
+    public void ClosingWhileBusyHidesButSignOutCloses() {
+        using (var window = new Window(false, false)) {
+            typeof(Window).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, true);
+            var closing = typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance);
+            var user = new FormClosingEventArgs(CloseReason.UserClosing, false);
+            var signOut = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            closing.Invoke(window, new object[] { user });
+            closing.Invoke(window, new object[] { signOut });
+            Assert.True(user.Cancel);
+            Assert.False(signOut.Cancel);
+        }
+    }
+
+    [Fact]
     public void CheckAllBranchesReportsEachBranchAndTheSummary() {
         var stand = new Stand(state => { Stand.Branch(state, 1)["book"] = "AED_EMPTY"; });
         using (var window = Shown()) {

@@ -95,10 +95,10 @@ namespace SolriRo {
                 else Report(Installation.Installed() ? "Ready. Reads sales only. Use the existing branch connector for server enrollment." : "Run on the enrolled AutoCount server using its existing connector Windows account. Install once; configured branches then sync every five minutes while signed in. Existing gift, collection and loyalty programs are preserved.");
             };
             FormClosing += (sender, e) => {
-                // Hides rather than closes while a run is in progress or in automatic mode,
-                // keeping the tray icon and timer alive. Only the tray Exit or a finished install
-                // sets exit.
-                if (!exit && (busy || automatic)) {
+                // A user's close hides rather than closes while a run is in progress or in
+                // automatic mode, keeping the tray icon and timer alive. Only the tray Exit or a
+                // finished install sets exit; sign-out and shutdown always close.
+                if (!exit && (busy || automatic) && e.CloseReason == CloseReason.UserClosing) {
                     e.Cancel = true;
                     Hide();
                     return;

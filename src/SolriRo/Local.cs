@@ -66,7 +66,7 @@ public sealed class SourceRevisionAttestation
             // This check comes after Parse, so a manifest that fails parsing is also added to
             // rejected by the catch. Once a hash is rejected, it stays rejected for the life of
             // this instance.
-            if(rejected.Contains(hash))return false;
+            if(rejected.Contains(hash)){Reason="source_support_or_binary_mismatch";return false;}
             if(self==null)self=inspect(executable,true);
             // The hash of the reader itself is computed once and cached. Its metadata is compared
             // again on every call, so a replaced executable fails even though the cached hash
@@ -136,10 +136,10 @@ public sealed class InvoiceOnboardingCycle
         return p;
     }
     private string Wrap(OnboardingChallenge c,Profile p,Dictionary<string,object>r){r["version"]=Version;r["challengeId"]=c.challengeId;r["challengeNonce"]=c.challengeNonce;r["sourceHost"]=server.Config.SourceHost;r["workshop"]=p.workshop;r["book"]=p.book;r["agentId"]=p.agentId;r["configurationRevision"]=p.revision;r["supportProfileHash"]=c.supportProfileHash;r["readerVersion"]="2026.10.27.2";r["checkedAtUtc"]=DateTime.UtcNow.ToString("o",Local.CI);
-        // The limit applies to the inner result. Deliver allows 4096 extra bytes per body for the
-        // envelope.
+        // The limit applies to the inner result, and the whole body, with the result escaped inside
+        // it, must fit the 4096 extra bytes per body that Deliver allows for the envelope.
         var result=Local.Json.Serialize(r);Local.Require(System.Text.Encoding.UTF8.GetByteCount(result)<=MaxResultBytes,"Onboarding result exceeds evidence limit.");
-        return Local.Json.Serialize(new{sourceHost=server.Config.SourceHost,workshop=p.workshop,book=p.book,agentId=p.agentId,configurationRevision=p.revision,resultJson=result,signature=Signature(server.Config.Key,c.challengeId,c.challengeNonce,result)});
+        var body=Local.Json.Serialize(new{sourceHost=server.Config.SourceHost,workshop=p.workshop,book=p.book,agentId=p.agentId,configurationRevision=p.revision,resultJson=result,signature=Signature(server.Config.Key,c.challengeId,c.challengeNonce,result)});Local.Require(System.Text.Encoding.UTF8.GetByteCount(body)<=MaxResultBytes+4096,"Onboarding result exceeds evidence limit.");return body;
     }
     /// <summary>
     /// When the retained folder already holds 16 files or 16000000 bytes, this throws rather than
@@ -172,13 +172,13 @@ public sealed class InvoiceOnboardingCycle
         Local.Require(checks!=null&&checks.Length<=MaxChecks&&new HashSet<string>(Array.ConvertAll(checks,c=>c.challengeId)).Count==checks.Length&&new HashSet<string>(Array.ConvertAll(checks,c=>c.book)).Count==checks.Length,"CRM onboarding check count or uniqueness differs. No native read started.");
         // All challenges are validated before any probe starts. One bad challenge throws here, and
         // no native read happens for the others.
-        foreach(var c in checks)Validate(c);
+        var matched=checks.ToDictionary(c=>c,Validate);
         if(checks.Length==0)return "Invoice onboarding: no queued source checks.";
         var box=new OnboardingOutbox{sourceHost=server.Config.SourceHost,serverId=server.Config.AgentId};
-        // Validate runs a second time per check to get the matching profile. A failed attestation
-        // or a failed probe still produces a signed needs_attention result, so the server gets an
-        // answer for every challenge.
-        foreach(var c in checks){var p=Validate(c);Dictionary<string,object>r;if(!attestation.Verify(p,c.supportProfileHash))r=D("status","needs_attention","reason",attestation.Reason,"elapsedMilliseconds",0,"sample",null);else{try{r=probe(c,p);}catch{r=D("status","needs_attention","reason","source_native_probe_failed","elapsedMilliseconds",0,"sample",null);}}box.bodies.Add(Wrap(c,p,r));}
+        // Each check keeps the profile its validation matched, so a window that closes during
+        // earlier probes loses no result. A failed attestation or a failed probe still produces a
+        // signed needs_attention result, so the server gets an answer for every challenge.
+        foreach(var c in checks){var p=matched[c];Dictionary<string,object>r;if(!attestation.Verify(p,c.supportProfileHash))r=D("status","needs_attention","reason",attestation.Reason,"elapsedMilliseconds",0,"sample",null);else{try{r=probe(c,p);}catch{r=D("status","needs_attention","reason","source_native_probe_failed","elapsedMilliseconds",0,"sample",null);}}box.bodies.Add(Wrap(c,p,r));}
         // The size limit is checked before writing, so an oversized batch is never persisted and
         // later rejected by the Run size check.
         Local.Require(System.Text.Encoding.UTF8.GetByteCount(Local.Json.Serialize(box))<=MaxOutboxBytes,"Onboarding evidence exceeds protected outbox limit.");Local.Protect(path,box);

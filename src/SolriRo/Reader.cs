@@ -36,13 +36,16 @@ namespace SolriRo {
                 ApplicationIntent = ApplicationIntent.ReadOnly,
                 ApplicationName = "SolriRo Read Only"
             };
-            var c = new SqlConnection(b.ConnectionString); c.Open();
-            using (var verify = new SqlCommand("SELECT CASE WHEN DB_NAME()=@book AND CONVERT(varchar(40),CONNECTIONPROPERTY('net_transport'))='Shared memory' THEN 1 ELSE 0 END", c)) {
-                verify.Parameters.Add("@book", SqlDbType.NVarChar, 128).Value = profile.book;
-                Local.Require(Convert.ToInt32(verify.ExecuteScalar()) == 1, "Local source identity did not match.");
-            }
-            using (var timeout = new SqlCommand("SET LOCK_TIMEOUT 5000", c)) timeout.ExecuteNonQuery();
-            return c;
+            var c = new SqlConnection(b.ConnectionString);
+            try {
+                c.Open();
+                using (var verify = new SqlCommand("SELECT CASE WHEN DB_NAME()=@book AND CONVERT(varchar(40),CONNECTIONPROPERTY('net_transport'))='Shared memory' THEN 1 ELSE 0 END", c)) {
+                    verify.Parameters.Add("@book", SqlDbType.NVarChar, 128).Value = profile.book;
+                    Local.Require(Convert.ToInt32(verify.ExecuteScalar()) == 1, "Local source identity did not match.");
+                }
+                using (var timeout = new SqlCommand("SET LOCK_TIMEOUT 5000", c)) timeout.ExecuteNonQuery();
+                return c;
+            } catch { c.Dispose(); throw; }
         }
 
         private string Page(string id, int n) {
