@@ -73,7 +73,7 @@ namespace SolriRo {
         public readonly Enrollment Config;
         public Server(Enrollment config){Config=config;ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;}
         public virtual Dictionary<string,object> Request(string action,string body){
-            var request=(HttpWebRequest)WebRequest.Create("https://sales-crm.example/chairman-source-api.php?action="+action);
+            var request=(HttpWebRequest)WebRequest.Create(Local.Endpoint+"?action="+action);
             // Redirects are refused so the agent key headers go only to this host.
             request.Method=body==null?"GET":"POST"; request.AllowAutoRedirect=false; request.Timeout=45000; request.ReadWriteTimeout=45000;
             request.ContentType="application/json; charset=utf-8"; request.UserAgent="TalraZo-SalesReader/"+Local.Version;
@@ -106,7 +106,7 @@ namespace SolriRo {
                 // The dictionary is serialized again and then deserialized so the
                 // JavaScriptSerializer can bind it to the typed class.
                 OnboardingConfiguration configuration = Local.Json.Deserialize<OnboardingConfiguration> (Local.Json.Serialize (r ["invoiceOnboarding"]));
-                Local.Require (configuration != null && configuration.version == "mccc-invoice-onboarding-v1" && configuration.approvedSourceSupport != null && configuration.approvedSourceSupport.Length <= 16, "Source onboarding configuration differs.");
+                Local.Require (configuration != null && configuration.version == InvoiceOnboardingCycle.Version && configuration.approvedSourceSupport != null && configuration.approvedSourceSupport.Length <= 16, "Source onboarding configuration differs.");
                 ApprovedSourceSupport = configuration.approvedSourceSupport;
             } else ApprovedSourceSupport = new ApprovedSourceSupport[0];
             Profile[] profiles=Local.Json.Deserialize<Profile[]>(Local.Json.Serialize(r["profiles"]));

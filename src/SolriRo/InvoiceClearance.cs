@@ -121,7 +121,7 @@ namespace SolriRo
             // Eligibility is reported only for a complete proof and is "unknown" otherwise. The
             // paid and outstanding amounts default to 0 and the full invoice total when there is
             // no result.
-            return D("version", "autocount-invoice-clearance-window-v2", "profile", "positive-method-clearance-transition-window-v2", "challengeId", t.challengeId, "challengeNonce", t.challengeNonce, "profileHash", t.profileHash, "book", t.book, "workshopId", t.workshopId, "complete", complete, "eligibility", complete ? r.Eligibility : "unknown", "reason", reason ?? "source_unknown",
+            return D("version", SourceClearanceConfiguration.Version, "profile", SourceClearanceConfiguration.Profile, "challengeId", t.challengeId, "challengeNonce", t.challengeNonce, "profileHash", t.profileHash, "book", t.book, "workshopId", t.workshopId, "complete", complete, "eligibility", complete ? r.Eligibility : "unknown", "reason", reason ?? "source_unknown",
                 "invoice", D("sourceId", t.sourceId, "sourceKey", t.sourceKey, "number", t.invoiceNumber, "kind", "IV", "currency", "MYR", "totalCents", t.invoiceCents, "paidCents", r == null ? 0L : r.PaidCents, "outstandingCents", r == null ? t.invoiceCents : r.OutstandingCents, "posted", r != null && r.InvoicePosted, "cancelled", r != null && r.InvoiceCancelled, "returned", false, "plateKey", t.plateKey, "earningContentHash", r == null ? null : r.EarningContentHash, "earningRevision", r == null ? null : r.EarningRevision.ToString(CI)), "allocations", allocations, "payments", payments,
                 "graph", D("complete", complete, "noAmbiguousJoin", complete, "noKnownReversalOrRepost", complete, "allocationCount", allocations.Count, "paymentHeaderCount", payments.Count, "paymentDetailCount", detailCount, "positiveMethodProofCount", clearedCount, "stateHash", r == null ? null : r.FinancialHash),
                 "query", D("startedAt", batch == null ? null : QueryTimestamp(batch.SourceSnapshotStarted, false), "endedAt", batch == null ? null : QueryTimestamp(batch.SourceSnapshotEnded, true), "sourceStartedRaw", batch == null ? null : batch.SourceSnapshotStarted, "sourceEndedRaw", batch == null ? null : batch.SourceSnapshotEnded, "clockEpoch", clockEpoch, "isolationProfile", batch == null ? null : batch.IsolationProfile, "freshSnapshotBoundedByQuery", complete, "rowsComplete", complete, "elapsedMilliseconds", batch == null ? 0L : batch.ElapsedMilliseconds));
@@ -197,7 +197,7 @@ namespace SolriRo
             RetainedBudget();
             var req = Envelope(); req["limit"] = MaxTargets;
             var challenges = server.Request("invoice-clearance-challenges", Local.Json.Serialize(req));
-            Local.Require(True(challenges, "ok") && S(challenges["version"]) == "autocount-invoice-clearance-window-v2" && S(challenges["profile"]) == "positive-method-clearance-transition-window-v2", "CRM invoice challenge contract differs.");
+            Local.Require(True(challenges, "ok") && S(challenges["version"]) == SourceClearanceConfiguration.Version && S(challenges["profile"]) == SourceClearanceConfiguration.Profile, "CRM invoice challenge contract differs.");
             var targets = Local.Json.Deserialize<ClearanceTarget[]>(Local.Json.Serialize(challenges["targets"]));
             Local.Require(targets != null && targets.Length <= MaxTargets, "CRM invoice target budget differs.");
             bool ready = True(challenges, "adapterReady");

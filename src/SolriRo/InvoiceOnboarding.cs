@@ -22,7 +22,7 @@ public sealed class SourceRevisionAttestation
         // The profile must match the entry's id and revision and this build's reader and observer
         // constants. A "*" host or instance in the profile acts as a wildcard, but the entry
         // itself must name this enrollment exactly.
-        Local.Require(p!=null&&p.schema==1&&p.id==entry.supportProfileId&&p.revision==entry.revision&&p.revision>0&&p.readerVersion=="2026.10.27.2"&&Hex(p.executableSha256)&&p.executableBytes>0&&p.executableBytes<=4000000&&p.observerVersion=="mccc-invoice-observer-bank-cash-v2-epoch-local-20261027"&&p.observerSha256==ObserverSha256&&!string.IsNullOrWhiteSpace(p.nativeSaveRevisionProfile)&&entry.sourceHost==c.SourceHost&&entry.instance==c.Instance&&(p.sourceHost=="*"||p.sourceHost==c.SourceHost)&&(p.instance=="*"||p.instance==c.Instance),"Source support is not approved for this build and enrollment.");
+        Local.Require(p!=null&&p.schema==1&&p.id==entry.supportProfileId&&p.revision==entry.revision&&p.revision>0&&p.readerVersion==Local.Version&&Hex(p.executableSha256)&&p.executableBytes>0&&p.executableBytes<=4000000&&p.observerVersion==ZenneLia.InvoiceClearanceObserver.Version&&p.observerSha256==ObserverSha256&&!string.IsNullOrWhiteSpace(p.nativeSaveRevisionProfile)&&entry.sourceHost==c.SourceHost&&entry.instance==c.Instance&&(p.sourceHost=="*"||p.sourceHost==c.SourceHost)&&(p.instance=="*"||p.instance==c.Instance),"Source support is not approved for this build and enrollment.");
         // Exactly two distinct files, compared case-insensitively, both named. Each must be 1 to
         // 150000000 bytes with a lowercase hex SHA-256.
         Local.Require(p.files!=null&&p.files.Length==2&&p.files.Select(f=>f.name).Distinct(StringComparer.OrdinalIgnoreCase).Count()==2&&Array.Exists(p.files,f=>f.name=="AutoCount.Sales.dll")&&Array.Exists(p.files,f=>f.name=="AutoCount.Accounting.dll")&&Array.TrueForAll(p.files,f=>Hex(f.sha256)&&f.bytes>0&&f.bytes<=150000000),"Unsupported source SDK file manifest.");
@@ -135,7 +135,7 @@ public sealed class InvoiceOnboardingCycle
         var approved=attestation.Approved(c.supportProfileHash);Local.Require(approved!=null&&approved.supportProfileId==c.supportProfileId,"Invoice onboarding support is not approved.");SourceRevisionAttestation.Parse(approved,server.Config);
         return p;
     }
-    private string Wrap(OnboardingChallenge c,Profile p,Dictionary<string,object>r){r["version"]=Version;r["challengeId"]=c.challengeId;r["challengeNonce"]=c.challengeNonce;r["sourceHost"]=server.Config.SourceHost;r["workshop"]=p.workshop;r["book"]=p.book;r["agentId"]=p.agentId;r["configurationRevision"]=p.revision;r["supportProfileHash"]=c.supportProfileHash;r["readerVersion"]="2026.10.27.2";r["checkedAtUtc"]=DateTime.UtcNow.ToString("o",Local.CI);
+    private string Wrap(OnboardingChallenge c,Profile p,Dictionary<string,object>r){r["version"]=Version;r["challengeId"]=c.challengeId;r["challengeNonce"]=c.challengeNonce;r["sourceHost"]=server.Config.SourceHost;r["workshop"]=p.workshop;r["book"]=p.book;r["agentId"]=p.agentId;r["configurationRevision"]=p.revision;r["supportProfileHash"]=c.supportProfileHash;r["readerVersion"]=Local.Version;r["checkedAtUtc"]=DateTime.UtcNow.ToString("o",Local.CI);
         // The limit applies to the inner result, and the whole body, with the result escaped inside
         // it, must fit the 4096 extra bytes per body that Deliver allows for the envelope.
         var result=Local.Json.Serialize(r);Local.Require(System.Text.Encoding.UTF8.GetByteCount(result)<=MaxResultBytes,"Onboarding result exceeds evidence limit.");
@@ -165,7 +165,7 @@ public sealed class InvoiceOnboardingCycle
         if(System.IO.File.Exists(path)){Local.Require(new System.IO.FileInfo(path).Length<=MaxOutboxBytes+8192,"Protected onboarding outbox exceeds budget.");var pending=Local.Unprotect<OnboardingOutbox>(path);return Deliver(pending)?"Pending onboarding evidence acknowledged; new checks wait for the next cycle.":"Onboarding evidence retained for server review; normal sales is unaffected.";}
         // A full retained folder blocks fetching new checks until someone reviews it.
         var retained=System.IO.Path.Combine(folder,"retained");if(System.IO.Directory.Exists(retained)){var files=new System.IO.DirectoryInfo(retained).GetFiles("*.dpapi");Local.Require(files.Length<16&&files.Sum(f=>f.Length)<16000000,"Onboarding retained evidence requires review. No further source check started.");}
-        var request=server.Request("invoice-onboarding-checks",Local.Json.Serialize(new{sourceHost=server.Config.SourceHost,readerVersion="2026.10.27.2",readerSha256=attestation.ExecutableSha256,capacity=MaxChecks}));
+        var request=server.Request("invoice-onboarding-checks",Local.Json.Serialize(new{sourceHost=server.Config.SourceHost,readerVersion=Local.Version,readerSha256=attestation.ExecutableSha256,capacity=MaxChecks}));
         Local.Require(S(request["version"])==Version,"CRM onboarding protocol differs.");var checks=Local.Json.Deserialize<OnboardingChallenge[]>(Local.Json.Serialize(request["checks"]));
         // Challenge ids and books must each be unique within a batch. A null list or more than
         // five checks is refused.

@@ -33,7 +33,7 @@ namespace SolriRo {
             diagnostic = new Button { Name = "ReadOnlyInvoiceCheckButton", Text = "Verify queued invoice books", Dock = DockStyle.Top, Height = 44 };
             tray = new NotifyIcon { Icon = SystemIcons.Application, Text = "SolriRo reader", Visible = true };
             automatic = auto && Installation.Installed();
-            Text = "ElraLix 2026.10.27.2";
+            Text = "ElraLix " + Local.Version;
             Width = 850;
             Height = 490;
             Font = new Font("Segoe UI", 10f);
@@ -213,7 +213,7 @@ namespace SolriRo {
 
     public static class Installation {
         public static string Target() {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "ElraLix", "2026.10.27.2", "ElraLix.exe");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "ElraLix", Local.Version, "ElraLix.exe");
         }
 
         public static bool Installed() {
@@ -312,7 +312,7 @@ namespace SolriRo {
             bool created;
             // Installed copies share the per-user reader mutex; uninstalled copies use a
             // session-local setup mutex. A second instance of either kind exits silently.
-            using (var mutex = new System.Threading.Mutex(true, installed ? Installation.MutexName() : "Local\\SolriRoSetup-2026.10.27.2", out created)) {
+            using (var mutex = new System.Threading.Mutex(true, installed ? Installation.MutexName() : "Local\\SolriRoSetup-" + Local.Version, out created)) {
                 if (!created) return;
                 try {
                     Application.EnableVisualStyles();

@@ -90,7 +90,7 @@ namespace ZenneLia {
         /// <summary>
         /// Tags each batch with the reader version that produced it.
         /// </summary>
-        public string ReaderVersion = "mccc-invoice-observer-bank-cash-v2-epoch-local-20261027";
+        public string ReaderVersion = InvoiceClearanceObserver.Version;
         public string IsolationProfile, Failure, SourceSnapshotStarted, SourceSnapshotEnded;
         public bool RowsComplete;
         public long ElapsedMilliseconds;
