@@ -206,14 +206,13 @@ namespace SolriRo
             Local.Require(ready || targets.Length == 0, "Disabled invoice adapter returned targets.");
             if (!ready) return "invoice clearance adapter is not enabled; no source query.";
             if (targets.Length == 0) return "no pending invoice clearance targets; no source query.";
-            var ids = new HashSet<string>(); var keys = new HashSet<string>(); var nonces = new HashSet<string>(); var reads = new List<InvoiceObserverTarget>();
+            var ids = new HashSet<string>(); var keys = new HashSet<string>(); var challengeIds = new HashSet<string>(); var reads = new List<InvoiceObserverTarget>();
             foreach (var t in targets)
             {
                 ValidateTarget(t, profile);
-                // The third set is named nonces but collects challengeId values. Any repeated
-                // sourceId, sourceKey or challengeId rejects the whole batch before the source is
-                // touched.
-                Local.Require(ids.Add(t.sourceId) && keys.Add(t.sourceKey) && nonces.Add(t.challengeId), "Duplicate CRM invoice target; no source query was started.");
+                // Any repeated sourceId, sourceKey or challengeId rejects the whole batch before
+                // the source is touched.
+                Local.Require(ids.Add(t.sourceId) && keys.Add(t.sourceKey) && challengeIds.Add(t.challengeId), "Duplicate CRM invoice target; no source query was started.");
                 reads.Add(new InvoiceObserverTarget { BindingId = t.sourceId, Book = t.book, Workshop = t.workshopId, Plate = t.plateKey, InvoiceNumber = t.invoiceNumber, InvoiceKey = long.Parse(t.sourceKey, CI) });
             }
             InvoiceObserverBatch batch;

@@ -88,7 +88,7 @@ namespace SolriRo
         }
         public static Dictionary<string,object> Read(Enrollment enrollment,Profile p,OnboardingChallenge challenge,SourceRevisionAttestation attestation)
         {
-            var sdkBefore=attestation.SdkFacts(p,challenge.supportProfileHash);var e=Stopwatch.StartNew();
+            var sdkBefore=attestation.SdkFacts(p,challenge.supportProfileHash);var watch=Stopwatch.StartNew();
             var d=InvoiceOnboardingCycle.D("status","needs_attention","reason","source_native_probe_unknown","elapsedMilliseconds",0,"sample",null);
             // Shared-memory prefix with ReadOnly intent and Windows authentication; the 2 s
             // connect timeout stays inside the same budget.
@@ -104,19 +104,19 @@ namespace SolriRo
                 // Waits on locks longer than 1000 ms fail instead of blocking, keeping the read
                 // inside the 2000 ms budget.
                 c.Open();using(var set=new SqlCommand("SET LOCK_TIMEOUT 1000",c)){set.CommandTimeout=2;set.ExecuteNonQuery();}
-                var identity=Query(c,"SELECT CONVERT(nvarchar(128),SERVERPROPERTY('MachineName')) HostName,CONVERT(nvarchar(128),SERVERPROPERTY('InstanceName')) InstanceName,DB_NAME() BookName,CONVERT(nvarchar(40),CONNECTIONPROPERTY('net_transport')) Transport,snapshot_isolation_state SnapshotEnabled,is_read_only ReadOnlyDatabase,state_desc DatabaseState FROM sys.databases WHERE name=DB_NAME()",1,e);
+                var identity=Query(c,"SELECT CONVERT(nvarchar(128),SERVERPROPERTY('MachineName')) HostName,CONVERT(nvarchar(128),SERVERPROPERTY('InstanceName')) InstanceName,DB_NAME() BookName,CONVERT(nvarchar(40),CONNECTIONPROPERTY('net_transport')) Transport,snapshot_isolation_state SnapshotEnabled,is_read_only ReadOnlyDatabase,state_desc DatabaseState FROM sys.databases WHERE name=DB_NAME()",1,watch);
                 // The connection has to reach the enrolled host, instance and book over shared
                 // memory, to a database that is online and writable; any mismatch aborts the read.
                 Local.Require(identity.Rows.Count==1 && string.Equals(V(identity.Rows[0],"HostName"),enrollment.SourceHost,StringComparison.OrdinalIgnoreCase) && string.Equals(V(identity.Rows[0],"InstanceName"),enrollment.Instance,StringComparison.OrdinalIgnoreCase) && V(identity.Rows[0],"BookName")==p.book && V(identity.Rows[0],"Transport")=="Shared memory" && V(identity.Rows[0],"ReadOnlyDatabase")=="False" && V(identity.Rows[0],"DatabaseState")=="ONLINE","Native source identity differs.");
-                var columns=Query(c,"SELECT TOP(2049) t.name TableName,c.name ColumnName,TYPE_NAME(c.system_type_id) TypeName,c.scale Scale,c.max_length MaxLength FROM sys.tables t JOIN sys.schemas s ON s.schema_id=t.schema_id JOIN sys.columns c ON c.object_id=t.object_id WHERE s.name='dbo' AND t.name IN("+Objects+")",2048,e);
+                var columns=Query(c,"SELECT TOP(2049) t.name TableName,c.name ColumnName,TYPE_NAME(c.system_type_id) TypeName,c.scale Scale,c.max_length MaxLength FROM sys.tables t JOIN sys.schemas s ON s.schema_id=t.schema_id JOIN sys.columns c ON c.object_id=t.object_id WHERE s.name='dbo' AND t.name IN("+Objects+")",2048,watch);
                 ZenneLia.InvoiceClearanceObserver.VerifyColumns(columns);
-                var indexes=Query(c,"SELECT TOP(1025) t.name TableName,i.name IndexName,CONVERT(int,i.is_unique) UniqueFlag,CONVERT(int,i.is_disabled) Disabled,CONVERT(int,i.has_filter) Filtered,ic.key_ordinal Ordinal,c.name ColumnName FROM sys.tables t JOIN sys.schemas s ON s.schema_id=t.schema_id JOIN sys.indexes i ON i.object_id=t.object_id AND i.type IN(1,2) JOIN sys.index_columns ic ON ic.object_id=i.object_id AND ic.index_id=i.index_id JOIN sys.columns c ON c.object_id=ic.object_id AND c.column_id=ic.column_id WHERE s.name='dbo' AND t.name IN("+Objects+")",1024,e);
-                var foreignKeys=Query(c,"SELECT TOP(129) f.name FkName,p.name ParentTable,r.name ReferencedTable,CONVERT(int,f.is_disabled) Disabled,CONVERT(int,f.is_not_trusted) NotTrusted,k.constraint_column_id Ordinal,pc.name ParentColumn,rc.name ReferencedColumn FROM sys.foreign_keys f JOIN sys.tables p ON p.object_id=f.parent_object_id JOIN sys.schemas ps ON ps.schema_id=p.schema_id JOIN sys.tables r ON r.object_id=f.referenced_object_id JOIN sys.schemas rs ON rs.schema_id=r.schema_id JOIN sys.foreign_key_columns k ON k.constraint_object_id=f.object_id JOIN sys.columns pc ON pc.object_id=k.parent_object_id AND pc.column_id=k.parent_column_id JOIN sys.columns rc ON rc.object_id=k.referenced_object_id AND rc.column_id=k.referenced_column_id WHERE ps.name='dbo' AND rs.name='dbo' AND p.name IN('BankTrans','ARPaymentDTL','PaymentMethod') AND r.name IN('BankRecon','PaymentMethod','GLMast')",128,e);
+                var indexes=Query(c,"SELECT TOP(1025) t.name TableName,i.name IndexName,CONVERT(int,i.is_unique) UniqueFlag,CONVERT(int,i.is_disabled) Disabled,CONVERT(int,i.has_filter) Filtered,ic.key_ordinal Ordinal,c.name ColumnName FROM sys.tables t JOIN sys.schemas s ON s.schema_id=t.schema_id JOIN sys.indexes i ON i.object_id=t.object_id AND i.type IN(1,2) JOIN sys.index_columns ic ON ic.object_id=i.object_id AND ic.index_id=i.index_id JOIN sys.columns c ON c.object_id=ic.object_id AND c.column_id=ic.column_id WHERE s.name='dbo' AND t.name IN("+Objects+")",1024,watch);
+                var foreignKeys=Query(c,"SELECT TOP(129) f.name FkName,p.name ParentTable,r.name ReferencedTable,CONVERT(int,f.is_disabled) Disabled,CONVERT(int,f.is_not_trusted) NotTrusted,k.constraint_column_id Ordinal,pc.name ParentColumn,rc.name ReferencedColumn FROM sys.foreign_keys f JOIN sys.tables p ON p.object_id=f.parent_object_id JOIN sys.schemas ps ON ps.schema_id=p.schema_id JOIN sys.tables r ON r.object_id=f.referenced_object_id JOIN sys.schemas rs ON rs.schema_id=r.schema_id JOIN sys.foreign_key_columns k ON k.constraint_object_id=f.object_id JOIN sys.columns pc ON pc.object_id=k.parent_object_id AND pc.column_id=k.parent_column_id JOIN sys.columns rc ON rc.object_id=k.referenced_object_id AND rc.column_id=k.referenced_column_id WHERE ps.name='dbo' AND rs.name='dbo' AND p.name IN('BankTrans','ARPaymentDTL','PaymentMethod') AND r.name IN('BankRecon','PaymentMethod','GLMast')",128,watch);
                 // Exactly one row is needed, because the sample result is matched against these
                 // GUIDs later.
-                var epoch=Query(c,"SELECT database_guid DatabaseGuid,family_guid FamilyGuid,recovery_fork_guid RecoveryForkGuid FROM sys.database_recovery_status WHERE database_id=DB_ID()",1,e);Local.Require(epoch.Rows.Count==1,"Native book epoch unavailable.");
+                var epoch=Query(c,"SELECT database_guid DatabaseGuid,family_guid FamilyGuid,recovery_fork_guid RecoveryForkGuid FROM sys.database_recovery_status WHERE database_id=DB_ID()",1,watch);Local.Require(epoch.Rows.Count==1,"Native book epoch unavailable.");
                 d["metadata"]=InvoiceOnboardingCycle.D("identity",Rows(identity)[0],"columns",Rows(columns),"indexes",Rows(indexes),"foreignKeys",Rows(foreignKeys),"epoch",InvoiceOnboardingCycle.D("databaseGuid",V(epoch.Rows[0],"DatabaseGuid"),"familyGuid",V(epoch.Rows[0],"FamilyGuid"),"recoveryForkGuid",V(epoch.Rows[0],"RecoveryForkGuid")));
-                var target=SelectSample(Query(c,SampleSql, 32, e),challenge,p);
+                var target=SelectSample(Query(c,SampleSql, 32, watch),challenge,p);
                 if(target==null) { d["status"]="waiting_for_sample";d["reason"]="waiting_for_sample"; }
                 else
                 {
@@ -133,7 +133,7 @@ namespace SolriRo
                 }
                 // Re-checks the shared flag as well as the clock: if the timer fired and closed
                 // the connection, the result is rejected even when every query happened to finish.
-                Local.Require(Interlocked.CompareExchange(ref cancelled,0,0)==0&&e.ElapsedMilliseconds<=2000,"Native source check deadline reached.");
+                Local.Require(Interlocked.CompareExchange(ref cancelled,0,0)==0&&watch.ElapsedMilliseconds<=2000,"Native source check deadline reached.");
                 // Stops the timer before disposal, on success only; the finally block disposes it
                 // on every path.
                 timer.Change(Timeout.Infinite,Timeout.Infinite);
@@ -142,10 +142,10 @@ namespace SolriRo
             // SDK facts taken before and after the read are both recorded, so any change during
             // the read can be seen.
             var sdkAfter=attestation.SdkFacts(p,challenge.supportProfileHash);
-            d["sdk"]=InvoiceOnboardingCycle.D("supportProfileHash",challenge.supportProfileHash,"readerVersion",Local.Version,"executable",attestation.ExecutableFact,"before",sdkBefore,"after",sdkAfter);d["elapsedMilliseconds"]=(int)e.ElapsedMilliseconds;
+            d["sdk"]=InvoiceOnboardingCycle.D("supportProfileHash",challenge.supportProfileHash,"readerVersion",Local.Version,"executable",attestation.ExecutableFact,"before",sdkBefore,"after",sdkAfter);d["elapsedMilliseconds"]=(int)watch.ElapsedMilliseconds;
             // The budget is checked again after the connection is disposed and the SDK facts
             // gathered, so time spent after the watchdog stops still counts.
-            Local.Require(e.ElapsedMilliseconds<=2000,"Native source check deadline reached.");return d;
+            Local.Require(watch.ElapsedMilliseconds<=2000,"Native source check deadline reached.");return d;
         }
     }
     public static class SourceClearanceConfiguration

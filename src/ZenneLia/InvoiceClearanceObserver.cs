@@ -305,7 +305,7 @@ namespace ZenneLia
                 {
                     result.Reason = "funding_identity_ambiguous"; return result;
                 }
-                bool any=false, allCleared=false;
+                bool anyUncleared=false, anyCash=false;
                 foreach (var p in payments.OrderBy(x => x.Key))
                 {
                     if (!KnownFlag(p.Cancelled) || String.IsNullOrEmpty(p.Status)) { result.Reason = "payment_state_unknown"; return result; }
@@ -368,12 +368,12 @@ namespace ZenneLia
                         // A bank line is cleared only when it is reconciled and not returned. Cash
                         // lines count as cleared without a statement.
                         bool cleared = cashNativeMethod || (bank.StatementDate.HasValue && bank.ReconciliationKey.HasValue && detail.IsReturned == "F");
-                        // allCleared only chooses between the two success reasons. It becomes true
+                        // anyCash only chooses between the two success reasons. It becomes true
                         // once any cash line is seen and does not mean every line was cleared.
-                        if (cashNativeMethod) allCleared = true;
-                        // any records at least one uncleared line. It turns the final verdict into
+                        if (cashNativeMethod) anyCash = true;
+                        // anyUncleared records at least one uncleared line. It turns the final verdict into
                         // fully_false, while the evidence for the other lines is still collected.
-                        if (!cleared) any = true;
+                        if (!cleared) anyUncleared = true;
                         if (detail.IsReturned == "T") pEvidence.Returned = true;
                         pEvidence.FundingDetails.Add(new InvoiceObserverFundingEvidence
                         {
@@ -400,8 +400,8 @@ namespace ZenneLia
                     result.Payments.Add(pEvidence);
                 }
                 foreach (var row in allocations.OrderBy(x => x.Key)) result.Allocations.Add(new InvoiceObserverAllocationEvidence { KnockoffId = row.Key, PaymentId = row.PaymentKey, InvoiceId = row.InvoiceKey, AmountCents = Cents(row.Amount) });
-                result.Eligibility = any ? "fully_false" : "fully_true";
-                result.Reason = any ? "verified_bank_funding_uncleared" : (allCleared ? "fully_money_paid_all_supported_methods_cleared" : "fully_money_paid_all_bank_methods_reconciled");
+                result.Eligibility = anyUncleared ? "fully_false" : "fully_true";
+                result.Reason = anyUncleared ? "verified_bank_funding_uncleared" : (anyCash ? "fully_money_paid_all_supported_methods_cleared" : "fully_money_paid_all_bank_methods_reconciled");
                 return result;
             }
             catch (InvoiceObserverReadException ex) { return Unknown(target, ex.Code); }
@@ -518,10 +518,10 @@ namespace ZenneLia
                     // other required column must be a character type, so S can compare trimmed
                     // strings.
                     bool isKey = name.EndsWith("Key", StringComparison.Ordinal) || name == "AutoKey" || name == "GLTrxID";
-                    bool isMy = name == "FinalTotal" || name == "NetTotal" || name == "LocalNetTotal" || name == "Outstanding" || name == "Amount" || name == "DiscountAmt" || name == "PaymentAmt" || name == "LocalPaymentAmt" || name == "DebtorPaymentAmt" || name == "KnockOffAmt" || name == "LocalUnappliedAmount" || name == "RefundAmt" || name == "BankCharge" || name == "LocalSubTotal" || name == "Qty" || name.EndsWith("Rate", StringComparison.Ordinal) || name.Contains("Withholding");
-                    if ((isKey && type != "bigint") || (name == "Guid" && type != "uniqueidentifier") || (name == "LastUpdate" && type != "int") || (name == "FloatDay" && type != "smallint") || (isMy && type != "decimal" && type != "numeric") || (name == "BankStatementDate" && type != "datetime"))
+                    bool isMoney = name == "FinalTotal" || name == "NetTotal" || name == "LocalNetTotal" || name == "Outstanding" || name == "Amount" || name == "DiscountAmt" || name == "PaymentAmt" || name == "LocalPaymentAmt" || name == "DebtorPaymentAmt" || name == "KnockOffAmt" || name == "LocalUnappliedAmount" || name == "RefundAmt" || name == "BankCharge" || name == "LocalSubTotal" || name == "Qty" || name.EndsWith("Rate", StringComparison.Ordinal) || name.Contains("Withholding");
+                    if ((isKey && type != "bigint") || (name == "Guid" && type != "uniqueidentifier") || (name == "LastUpdate" && type != "int") || (name == "FloatDay" && type != "smallint") || (isMoney && type != "decimal" && type != "numeric") || (name == "BankStatementDate" && type != "datetime"))
                         throw new InvoiceObserverReadException("source_schema_type_unsupported");
-                    if (!isKey && !isMy && name != "Guid" && name != "LastUpdate" && name != "FloatDay" && name != "BankStatementDate" && name != "GLTrxID" && type != "char" && type != "nchar" && type != "varchar" && type != "nvarchar")
+                    if (!isKey && !isMoney && name != "Guid" && name != "LastUpdate" && name != "FloatDay" && name != "BankStatementDate" && name != "GLTrxID" && type != "char" && type != "nchar" && type != "varchar" && type != "nvarchar")
                         throw new InvoiceObserverReadException("source_schema_type_unsupported");
                 }
         }
