@@ -127,7 +127,7 @@ namespace SolriRo {
             diagnostic.Enabled = false;
             try {
                 try {
-                    await Task.Run(new Action(CheckQueuedInvoices));
+                    await Task.Run(CheckQueuedInvoices);
                 } catch (Exception error) {
                     Report("Invoice source verification: " + Local.SafeError(error));
                 }
@@ -140,7 +140,7 @@ namespace SolriRo {
         }
 
         static string RunOnboarding(Server server, Profile[] profiles, SourceRevisionAttestation attestation) {
-            return new InvoiceOnboardingCycle(server, profiles, attestation, new Func<OnboardingChallenge, Profile, Dictionary<string, object>>((check, profile) => InvoiceNativeProbe.Read(server.Config, profile, check, attestation)), null).Run();
+            return new InvoiceOnboardingCycle(server, profiles, attestation, (check, profile) => InvoiceNativeProbe.Read(server.Config, profile, check, attestation), null).Run();
         }
 
         async Task Work() {
@@ -150,7 +150,7 @@ namespace SolriRo {
             diagnostic.Enabled = false;
             try {
                 try {
-                    await Task.Run(new Action(CheckBranches));
+                    await Task.Run(CheckBranches);
                 } catch (Exception error) {
                     Report(Local.SafeError(error));
                 }
@@ -178,7 +178,7 @@ namespace SolriRo {
             foreach (Profile profile in profiles) {
                 try {
                     Report("Reading " + profile.branchName + "...");
-                    var reader = new Reader(server, profile, new Action<string>(Report), null, attestation);
+                    var reader = new Reader(server, profile, Report, null, attestation);
                     Report(reader.Sync());
                     // Counts branches whose sales sync succeeded; a clearance failure after this
                     // does not undo the count.
