@@ -371,8 +371,9 @@ namespace ZenneLia
                         // anyCash only chooses between the two success reasons. It becomes true
                         // once any cash line is seen and does not mean every line was cleared.
                         if (cashNativeMethod) anyCash = true;
-                        // anyUncleared records at least one uncleared line. It turns the final verdict into
-                        // fully_false, while the evidence for the other lines is still collected.
+                        // anyUncleared records at least one uncleared line. It turns the final
+                        // verdict into fully_false, while the evidence for the other lines is
+                        // still collected.
                         if (!cleared) anyUncleared = true;
                         if (detail.IsReturned == "T") pEvidence.Returned = true;
                         pEvidence.FundingDetails.Add(new InvoiceObserverFundingEvidence
